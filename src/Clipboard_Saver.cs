@@ -261,6 +261,7 @@ namespace Clipboard_Saver
 			this.Controls.Add(this.btnSave);
 			this.Controls.Add(this.txtFileName);
 			this.Controls.Add(this.btnNew);
+			this.ClientSize = new System.Drawing.Size(240, 268);
 			this.Menu = this.mainMenu1;
 			this.Text = "Clipboard Saver";
 		}
@@ -343,9 +344,9 @@ namespace Clipboard_Saver
 		}
 
 		private void setQuickMode(bool enableQuickMode)	{
-			// The application folder comes from the executing assembly's CodeBase with a trailing
-			// backslash, and the other marker-file methods repeat the same derivation.
-			string appPath = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase) + @"\";
+			// The application folder is the executing assembly's own folder with a trailing
+			// separator, and the other marker-file methods repeat the same derivation.
+			string appPath = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location) + Path.DirectorySeparatorChar;
 
 			// obtain the quick mode filename
 			string quickModeFileName = appPath + "QuickMode.txt";
@@ -368,7 +369,7 @@ namespace Clipboard_Saver
 		/// Quick mode has no stored flag of its own; it is on exactly when this file exists.
 		/// </summary>
 		private bool isQuickMode() {
-			string appPath = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase) + @"\";
+			string appPath = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location) + Path.DirectorySeparatorChar;
 
 			// obtain the quick mode filename
 			string quickModeFileName = appPath + "QuickMode.txt";
@@ -384,7 +385,7 @@ namespace Clipboard_Saver
             if( !isQuickMode() ) 
                 return null;
             
-            string appPath = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase) + @"\";
+            string appPath = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location) + Path.DirectorySeparatorChar;
 
 			// obtain the quick mode filename
 			string quickModeFileName = appPath + "QuickMode.txt";
@@ -433,7 +434,7 @@ namespace Clipboard_Saver
        		/// place across runs until the box is cleared.
        		/// </summary>
        		private void setRefinePDF(bool enabled)	{
-			string appPath = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase) + @"\";
+			string appPath = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location) + Path.DirectorySeparatorChar;
 
 			// obtain the refine PDF filename
 			string refine_filename = appPath + "RefinePDF";
@@ -450,7 +451,7 @@ namespace Clipboard_Saver
 
 
 		private bool isRefinePDF() {
-			string appPath = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase) + @"\";
+			string appPath = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location) + Path.DirectorySeparatorChar;
 
 			// obtain the refine PDF filename
 			string refine_filename = appPath + "RefinePDF";
