@@ -47,7 +47,8 @@ namespace Clipboard_Saver.Tests
 
 		/// <summary>
 		/// Runs act and answers each modal dialog it opens with the first of buttons that it shows
-		/// (closes it when none); returns the dialogs' messages, or titles for file dialogs.
+		/// (closes it when none); returns the dialogs' messages (Mono's MessageBox keeps them in
+		/// msgbox_text), or titles for file dialogs.
 		/// </summary>
 		static List<string> Answer(Action act, params string[] buttons) {
 			List<string> said = new List<string>();
