@@ -65,7 +65,7 @@ namespace Clipboard_Saver
 		public static bool SetData(string strText) {
 			if(!OpenClipboard(IntPtr.Zero))	return(false);
 			hMem = LocalAlloc(0x0000, (strText.Length + 1) * 2);
-			if(hMem.ToInt32() == 0)	return(false);
+			if(hMem.ToInt32() == 0)	{ CloseClipboard(); return(false); }
 			CopyToPointer(hMem, strText);
 			// EmptyClipboard has to run while the clipboard is open and before SetClipboardData,
 			// which then takes the block as the new contents.
@@ -84,7 +84,7 @@ namespace Clipboard_Saver
 			if(!IsDataAvailable)	return(null);
 			if(!OpenClipboard(IntPtr.Zero))	return(null);
 			IntPtr hMem = GetClipboardData(CF_UNICODETEXT);
-			if(hMem.ToInt32() == 0)	return(null);
+			if(hMem.ToInt32() == 0)	{ CloseClipboard(); return(null); }
 			string strText = ConvertToString(hMem);
 			CloseClipboard();
 			return(strText);
@@ -156,12 +156,12 @@ namespace Clipboard_Saver
             
             this.MinimizeBox = false;
 
-			// The check runs in the constructor, so the append happens before Main passes the form
-			// to Application.Run.
+			// The check runs in the constructor, so the append happens, and the process ends, before
+			// Main passes the form to Application.Run.
 			if(isQuickMode())	{
 				// retrive filename
 				saveNotes( getQuickFileName() );
-                Application.Exit();
+                Environment.Exit(0);
             }
 		
 		}
@@ -310,18 +310,22 @@ namespace Clipboard_Saver
 		/// </summary>
 		private void saveNotes(string fileName) {
 			StreamWriter sr = File.AppendText(fileName);
-			if( Clipboard.IsDataAvailable ) {
-				string text = Clipboard.GetData();
-				// An empty clipboard string writes nothing and plays no sound.
-				if( !text.Equals(string.Empty) ) {
-                    if( isRefinePDF() ) 
-                        text = refineForAdobeReader(text);
-					sr.WriteLine(text);
-                    Clipboard.Beep();
+			try {
+				if( Clipboard.IsDataAvailable ) {
+					string text = Clipboard.GetData();
+					// An empty clipboard string, or none when the clipboard cannot be read, writes nothing
+					// and plays no sound.
+					if( text != null && !text.Equals(string.Empty) ) {
+                        if( isRefinePDF() ) 
+                            text = refineForAdobeReader(text);
+						sr.WriteLine(text);
+                        Clipboard.Beep();
 				
-                }
+                    }
+				}
+			} finally {
+				sr.Close();
 			}
-			sr.Close();
 		}
 
 		private void chkQuick_CheckStateChanged(object sender, System.EventArgs e)

@@ -4,18 +4,22 @@
  * "Clipboard Saver.exe".
  * The clipboard is one file, so that it lasts from one process to the next: the path in
  * COREDLL_CLIPBOARD, else coredll-clipboard in the temp folder. It holds CF_UNICODETEXT text as
- * UTF-16LE without the terminator, and no other format. MessageBeep is the speaker: it writes a
- * line naming the sound to standard error.
+ * UTF-16LE without the terminator, and no other format. An open clipboard is an flock on the file
+ * beside it named with ".lock" added, so OpenClipboard fails while another process has it open.
+ * MessageBeep is the speaker: it writes a line naming the sound to standard error.
  */
 #include <stdio.h>
 #include <stdlib.h>
 #include <stdint.h>
 #include <unistd.h>
+#include <fcntl.h>
+#include <sys/file.h>
 
 #define CF_UNICODETEXT 13
 
 static char path[4096];
 static uint16_t *data; /* the copy that GetClipboardData hands out; the clipboard owns it */
+static int held = -1; /* the locked file while this process has the clipboard open */
 
 static const char *clipboard_path(void)
 {
@@ -26,9 +30,29 @@ static const char *clipboard_path(void)
 	return path;
 }
 
-int OpenClipboard(void *hWndNewOwner) { return 1; }
+int OpenClipboard(void *hWndNewOwner)
+{
+	char lock[sizeof path + 8];
+	if (held >= 0)
+		return 1;
+	snprintf(lock, sizeof lock, "%s.lock", clipboard_path());
+	held = open(lock, O_RDWR | O_CREAT, 0666);
+	if (held >= 0 && flock(held, LOCK_EX | LOCK_NB) == 0)
+		return 1;
+	if (held >= 0)
+		close(held);
+	held = -1;
+	return 0;
+}
 
-int CloseClipboard(void) { return 1; }
+int CloseClipboard(void)
+{
+	if (held < 0)
+		return 0;
+	close(held);
+	held = -1;
+	return 1;
+}
 
 int EmptyClipboard(void)
 {

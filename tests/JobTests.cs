@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using Xunit;
 
@@ -34,7 +35,7 @@ namespace Clipboard_Saver.Tests
 
 		public void Dispose() {
 			form.Dispose();
-			foreach( string f in new[] { notes, clip, quickFile, refineFile } )	File.Delete(f);
+			foreach( string f in new[] { notes, clip, clip + ".lock", quickFile, refineFile } )	File.Delete(f);
 		}
 
 		T Get<T>(string field) {
@@ -116,6 +117,19 @@ namespace Clipboard_Saver.Tests
 			SaveNotes(notes);
 			Assert.Equal("before\nabc" + Environment.NewLine, File.ReadAllText(notes));
 
+			// Another application has the clipboard open: nothing is read, and nothing is written.
+			Clipboard.SetData("held");
+			ProcessStartInfo hold = new ProcessStartInfo("flock", "\"" + clip + ".lock\" -c 'echo held; read x'");
+			hold.UseShellExecute = false;
+			hold.RedirectStandardInput = hold.RedirectStandardOutput = true;
+			using( Process p = Process.Start(hold) ) {
+				p.StandardOutput.ReadLine();
+				SaveNotes(notes);
+				p.StandardInput.Close();
+				p.WaitForExit();
+			}
+			Assert.Equal("before\nabc" + Environment.NewLine, File.ReadAllText(notes));
+
 			File.Delete(clip);
 			File.Delete(notes);
 			SaveNotes(notes);
@@ -141,10 +155,22 @@ namespace Clipboard_Saver.Tests
 			Assert.False(File.Exists(quickFile));
 		}
 
+		[DllImport("libX11")]	static extern IntPtr XOpenDisplay(string name);
+		[DllImport("libX11")]	static extern IntPtr XDefaultRootWindow(IntPtr display);
+		[DllImport("libX11")]	static extern int XSelectInput(IntPtr display, IntPtr window, IntPtr mask);
+		[DllImport("libX11")]	static extern int XSync(IntPtr display, bool discard);
+		[DllImport("libX11")]	static extern int XPending(IntPtr display);
+		[DllImport("libX11")]	static extern int XNextEvent(IntPtr display, long[] xevent);
+		[DllImport("libX11")]	static extern int XCloseDisplay(IntPtr display);
+
 		[Fact]
 		public void QuickModeStart_SavesClipboardBeepsAndExits() {
 			File.WriteAllText(quickFile, notes + Environment.NewLine);
 			Clipboard.SetData("from the last process");
+			// Every window mapped on the display is reported to this connection (SubstructureNotifyMask).
+			IntPtr x = XOpenDisplay(null);
+			XSelectInput(x, XDefaultRootWindow(x), (IntPtr)(1 << 19));
+			XSync(x, false);
 			ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + Path.Combine(appDir, "Clipboard Saver.exe") + "\"");
 			start.UseShellExecute = false;
 			start.RedirectStandardError = true;
@@ -152,6 +178,13 @@ namespace Clipboard_Saver.Tests
 				Assert.True(p.WaitForExit(60000));
 				Assert.Contains("MessageBeep 0x20", p.StandardError.ReadToEnd());
 			}
+			XSync(x, false);
+			long[] xevent = new long[24];
+			while( XPending(x) > 0 ) {
+				XNextEvent(x, xevent);
+				Assert.NotEqual(19, (int)xevent[0]);	// MapNotify: the window was shown
+			}
+			XCloseDisplay(x);
 			Assert.Equal("from the last process" + Environment.NewLine, File.ReadAllText(notes));
 		}
 
