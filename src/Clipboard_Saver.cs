@@ -3,7 +3,7 @@
  * through Coredll calls wrapped by the Clipboard class. frmMain stores its settings as marker
  * files beside the executable. QuickMode.txt holds the notes path on its first line, and the mere
  * existence of a file named RefinePDF turns on newline stripping. When QuickMode.txt exists, the
- * constructor appends at once and calls Application.Exit with no user interaction. Otherwise a
+ * constructor appends at once and ends the process with no user interaction. Otherwise a
  * file must first be chosen with New or Open before Save or Quick Mode can be used.
  */
 using System;
