@@ -11,13 +11,13 @@ using Xunit;
 namespace Clipboard_Saver.Tests
 {
 	/// <summary>
-	/// The jobs of shared/JOBS.md through frmMain and Clipboard as the program joins them. Needs a
+	/// What the program does, through frmMain and Clipboard as the program joins them. Needs a
 	/// display (xvfb-run). Each test gets a shown frmMain, its own clipboard file and notes file;
 	/// private members are reached by reflection, and modal dialogs are answered by Answer. Check
 	/// boxes are set through CheckState, as a click does: under Mono, setting Checked raises no
 	/// CheckStateChanged.
 	/// </summary>
-	public class JobTests : IDisposable
+	public class ClipboardSaverTests : IDisposable
 	{
 		static readonly string appDir = Path.GetDirectoryName(typeof(frmMain).Assembly.Location);
 		static readonly string quickFile = Path.Combine(appDir, "QuickMode.txt");
@@ -26,7 +26,7 @@ namespace Clipboard_Saver.Tests
 		readonly string clip = Path.GetTempFileName();
 		readonly frmMain form;
 
-		public JobTests() {
+		public ClipboardSaverTests() {
 			Environment.SetEnvironmentVariable("COREDLL_CLIPBOARD", clip);
 			foreach( string f in new[] { clip, quickFile, refineFile } )	File.Delete(f);
 			form = new frmMain();
